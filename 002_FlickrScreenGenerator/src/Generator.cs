@@ -62,7 +62,7 @@ namespace FlickrScreenGenerator
 
             final.Clear(average);
             // Centers the decoded photo inside the top half; for example 720x1280 with a 720x480
-            // photo gives a target at (0, 160).
+            // photo gives a target at (0, 80).
             final.Blit(new Rect((width - bitmap.PixelWidth)/2, (height/2 - bitmap.PixelHeight)/2, bitmap.PixelWidth, bitmap.PixelHeight), bitmap,
                 new Rect(0, 0, bitmap.PixelWidth, bitmap.PixelHeight));
 
@@ -182,7 +182,6 @@ namespace FlickrScreenGenerator
         private async Task<WriteableBitmap> LoadImageAsync(Uri u, int w, int h)
         {
             var client = new WebClient();
-            client.AllowReadStreamBuffering = true;
             using (var stream = await client.OpenReadTaskAsync(u).ConfigureAwait(false))
             {
                 try
