@@ -72,6 +72,7 @@ namespace FlickrScreenAgent
                     // Recorded only after a successful set, so a null URI or a failure lets the
                     // next run try again.
                     IsolatedStorageSettings.ApplicationSettings["last"] = DateTime.Now;
+                    IsolatedStorageSettings.ApplicationSettings.Save();
                 }
 
             }

@@ -47,15 +47,17 @@ namespace FlickrScreenGenerator
 
             var final = new WriteableBitmap(width, height);
             WriteableBitmap bitmap = null;
+            Uri first = null;
 
-            // Retries until a photo decodes; a null URL (no tag or no new entry) ends the loop
-            // with a null result.
+            // Retries until a photo decodes; a null URL (no tag or no new entry), or the first URL
+            // coming back, ends the loop with a null result.
             while (bitmap == null)
             {
                 var url = await GetNextImage();
-                if (url == null) 
+                if (url == null || url == first) 
                     return null;
-                bitmap = await LoadImageAsync(url, width, height/2).ConfigureAwait(false);
+                first = first ?? url;
+                bitmap = await LoadImageAsync(url, width, height/2);
             }
 
             var average = GetAverageColor(bitmap);
@@ -66,7 +68,7 @@ namespace FlickrScreenGenerator
             final.Blit(new Rect((width - bitmap.PixelWidth)/2, (height/2 - bitmap.PixelHeight)/2, bitmap.PixelWidth, bitmap.PixelHeight), bitmap,
                 new Rect(0, 0, bitmap.PixelWidth, bitmap.PixelHeight));
 
-            var file = await ApplicationData.Current.LocalFolder.CreateFileAsync(name, CreationCollisionOption.ReplaceExisting).AsTask().ConfigureAwait(false);
+            var file = await ApplicationData.Current.LocalFolder.CreateFileAsync(name, CreationCollisionOption.ReplaceExisting).AsTask();
             using (var stream = await file.OpenStreamForWriteAsync())
             {
                 final.SaveJpeg(stream, width, height, 0, 100);
@@ -79,7 +81,8 @@ namespace FlickrScreenGenerator
         {
             var client = new WebClient();
             
-            var tag = IsolatedStorageSettings.ApplicationSettings["tag"] as string;
+            object stored;
+            var tag = IsolatedStorageSettings.ApplicationSettings.TryGetValue("tag", out stored) ? stored as string : null;
             if (tag == null) return null;
 
             tag = WebUtility.UrlEncode(tag);
@@ -182,18 +185,18 @@ namespace FlickrScreenGenerator
         private async Task<WriteableBitmap> LoadImageAsync(Uri u, int w, int h)
         {
             var client = new WebClient();
-            using (var stream = await client.OpenReadTaskAsync(u).ConfigureAwait(false))
+            try
             {
-                try
+                using (var stream = await client.OpenReadTaskAsync(u).ConfigureAwait(false))
                 {
-                    // Decoding runs on the UI dispatcher, and any decode failure yields null so
-                    // the caller tries the next photo.
+                    // Decoding runs on the UI dispatcher, and any download or decode failure yields
+                    // null so the caller tries the next photo.
                     return await Deployment.Current.Dispatcher.InvokeAsync(() => PictureDecoder.DecodeJpeg(stream, w, h));
                 }
-                catch
-                {
-                    return null;
-                }
+            }
+            catch
+            {
+                return null;
             }
         }
     }

@@ -81,12 +81,13 @@ namespace System.Windows.Media
 
 namespace System.Windows.Media.Imaging
 {
-    /// ARGB ints: SkiaSharp's Bgra8888.
+    /// ARGB ints: SkiaSharp's Bgra8888. Like the phone's, only for the UI thread.
     public class WriteableBitmap(int width, int height)
     {
+        readonly int[] pixels = new int[width * height];
         public int PixelWidth => width;
         public int PixelHeight => height;
-        public int[] Pixels { get; } = new int[width * height];
+        public int[] Pixels => SynchronizationContext.Current == Deployment.Current.Dispatcher ? pixels : throw new UnauthorizedAccessException("Invalid cross-thread access.");
         internal SKImageInfo Info => new(width, height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
     }
 
@@ -145,12 +146,6 @@ namespace System.IO.IsolatedStorage
 
         public static IsolatedStorageSettings ApplicationSettings { get; } = Load();
 
-        public new object this[string key]
-        {
-            get => TryGetValue(key, out var value) ? value : null;
-            set => base[key] = value;
-        }
-
         static IsolatedStorageSettings Load()
         {
             var settings = new IsolatedStorageSettings();
@@ -182,13 +177,13 @@ namespace Windows.Storage
     {
         public string Path => path;
 
-        public Task<StorageFile> CreateFileAsync(string name, CreationCollisionOption option)
+        public Task<StorageFile> CreateFileAsync(string name, CreationCollisionOption option) => Task.Run(() =>
         {
             Directory.CreateDirectory(path);
             var file = System.IO.Path.Combine(path, name);
             File.Create(file).Dispose();
-            return Task.FromResult(new StorageFile(file));
-        }
+            return new StorageFile(file);
+        });
     }
 
     public class StorageFile(string path)
@@ -243,12 +238,7 @@ namespace Microsoft.Phone.Scheduler
 
         protected abstract void OnInvoke(ScheduledTask task);
 
-        /// The phone keeps the app's settings when its run ends.
-        protected void NotifyComplete()
-        {
-            IsolatedStorageSettings.ApplicationSettings.Save();
-            completed.Set();
-        }
+        protected void NotifyComplete() => completed.Set();
 
         /// The phone's call: whether NotifyComplete came in the 25 seconds allowed.
         public bool Run(ScheduledTask task)

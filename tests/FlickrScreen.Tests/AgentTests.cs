@@ -6,7 +6,6 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
 using FlickrScreenAgent;
-using FlickrScreenGenerator;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Phone.Scheduler;
 using SkiaSharp;
@@ -68,7 +67,7 @@ namespace FlickrScreen.Tests
         static void AssertNothingSet()
         {
             Assert.Equal(new Uri("ms-appx:///"), LockScreen.GetImageUri());
-            Assert.Null(settings["last"]);
+            Assert.False(settings.ContainsKey("last"));
         }
 
         [Fact]
@@ -113,6 +112,9 @@ namespace FlickrScreen.Tests
         [Fact]
         public async Task FailuresCompleteWithNothingSet()
         {
+            var raised = new TaskCompletionSource<Exception>();
+            EventHandler<ApplicationUnhandledExceptionEventArgs> hook = (_, e) => raised.TrySetResult(e.ExceptionObject);
+            Application.Current.UnhandledException += hook;
             settings.Remove("tag");
             Assert.True(Run());
             AssertNothingSet();
@@ -121,9 +123,6 @@ namespace FlickrScreen.Tests
             Assert.True(Run());
             AssertNothingSet();
 
-            var raised = new TaskCompletionSource<Exception>();
-            EventHandler<ApplicationUnhandledExceptionEventArgs> hook = (_, e) => raised.TrySetResult(e.ExceptionObject);
-            Application.Current.UnhandledException += hook;
             await feed.StopAsync();
             Assert.True(Run());
             Assert.IsType<WebException>(await raised.Task.WaitAsync(TimeSpan.FromSeconds(5)));
@@ -132,14 +131,14 @@ namespace FlickrScreen.Tests
         }
 
         [Fact]
-        public async Task GenerateSkipsAPhotoThatDoesNotDecode()
+        public void GenerateSkipsAPhotoThatDoesNotDecode()
         {
             Photo("old.jpg", 10, SKColors.Lime, SKColors.Lime);
             File.WriteAllText(Path.Combine(photos, "cats", "new.jpg"), "not a picture");
             DisplayProperties.ResolutionScale = ResolutionScale.Scale150Percent;
 
-            Assert.Equal(new Uri("ms-appdata:///local/scaled.jpg"), await new Generator().GenerateAsync("scaled.jpg").WaitAsync(TimeSpan.FromSeconds(10)));
-            using var picture = Picture("scaled.jpg");
+            Assert.True(Run());
+            using var picture = Picture("blockscreen.jpg");
             Assert.Equal((720, 1280), (picture.Width, picture.Height));
             AssertColor(SKColors.Lime, picture.GetPixel(360, 320));
         }
